@@ -1,0 +1,19 @@
+using System.IO;
+using Evlavia.WindowsApi;
+using ICSharpCode.SharpZipLib.Zip;
+using Evlavia.WindowsApi.Win32;
+using Evlavia.Threading;
+using Evlavia.CopyEngine.FilingSystem.Local;
+using Evlavia.CopyEngine.FilingSystem.FTP;
+using Evlavia.CopyEngine.FilingSystem.Share;
+
+namespace Evlavia.CopyEngine.FilingSystem
+{
+    public static class IFileDescriptorExtensions
+    {
+        public static bool IsDirectory(this IFileDescriptor descriptor)
+        {
+            return descriptor.FileAttributes.HasFlag(FileAttributes.Directory);
+        }
+    }
+}
