@@ -2,15 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using Evlavia;
+using Evlavia.CopyEngine;
 using Evlavia.CopyEngine.FilingSystem;
 using Evlavia.CopyEngine.FilingSystem.FTP;
 using Evlavia.Extensions;
 
 namespace DradaRio
   {
-  class Args
+  class Args : ICopyEngineSettings
     {
-    public class ArgTarget
+    public class ArgTarget : ICopyEngineDeviceSettings
       {
       private int?                         _retries;
       public FtpFilingSystem.EMode         Mode             { get; set; } = FtpFilingSystem.EMode.Auto;
@@ -79,6 +80,47 @@ namespace DradaRio
     public List<string>          AlwaysDeleteFolders  => _alwaysDeleteFolders;
 
     public EOutput               Output { get { return output; } set { output = value; } }
+
+    public bool                  Cancelled { get; set; } = false;
+    public int                   NumberOfThreads => NumThreads;
+    public bool                  DoDeleteOldFiles => DeleteOld;
+    public bool                  DoSubDirectories => ConsiderSubdirectories;
+    public bool                  NewerFiles => Newer;
+    public bool                  DoStopOnError => !Continue;
+    public string                TemporaryCopyPostfix => ".tmp";
+    ICopyEngineDeviceSettings    ICopyEngineSettings.Source => Source;
+    ICopyEngineDeviceSettings    ICopyEngineSettings.Target => Target;
+
+    // A pattern is tested against the entry's name and against its path below the root.
+    static bool Matches (List<string> patterns, string path, bool caseSensitive)
+      {
+      RegexOptions options = caseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase;
+      string name = path.Substring (path.LastIndexOf ('\\') + 1);
+      return patterns.Exists (p => Regex.IsMatch (name, p, options)  ||  Regex.IsMatch (path, p, options));
+      }
+    public bool DoIgnoreFile (string filePath, bool onSource, bool caseSensitive)
+      {
+      if (!onSource)
+        return Matches (_ignoreTargetFiles, filePath, caseSensitive);
+      return Matches (_ignoreSourceFiles, filePath, caseSensitive)
+          || (_copySourceFiles.Count > 0  &&  !Matches (_copySourceFiles, filePath, caseSensitive));
+      }
+    public bool DoIgnoreFolder (string filePath, bool onSource, bool caseSensitive)
+      {
+      return Matches (onSource ? _ignoreSourceFolders : _ignoreTargetFolders, filePath, caseSensitive);
+      }
+    public bool DoAlwaysDeleteFile (string filePath, bool onSource, bool caseSensitive)
+      {
+      return Matches (_alwaysDeleteFiles, filePath, caseSensitive);
+      }
+    public bool DoAlwaysDeleteFolder (string filePath, bool onSource, bool caseSensitive)
+      {
+      return Matches (_alwaysDeleteFolders, filePath, caseSensitive);
+      }
+    public bool IsMovingSourceFile (string filePath, bool caseSensitive)
+      {
+      return Matches (_moveFiles, filePath, caseSensitive);
+      }
 
     public Args ()
       {

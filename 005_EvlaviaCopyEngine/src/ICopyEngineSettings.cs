@@ -32,6 +32,7 @@ namespace Evlavia.CopyEngine
         bool DoIgnoreFile(string filePath, bool onSource,bool caseSensitive);
         bool DoIgnoreFolder(string filePath, bool onSource, bool caseSensitive);
         bool DoAlwaysDeleteFile(string filePath, bool onSource, bool caseSensitive);
+        bool DoAlwaysDeleteFolder(string filePath, bool onSource, bool caseSensitive);
         bool IsMovingSourceFile(string filePath, bool caseSensitive);
 
         ICopyEngineDeviceSettings Source { get; }

@@ -11,7 +11,7 @@ using System;
 
 namespace Evlavia.Extensions
 {
-    public static class Extensions 
+    public static partial class Extensions 
     {
         #region AsInt
 

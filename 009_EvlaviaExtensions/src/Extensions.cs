@@ -14,7 +14,7 @@ using System.Text.RegularExpressions;
 
 namespace Evlavia.Extensions
 {
-	public static class Extensions
+	public static partial class Extensions
 	{
 		public static string ToTitleCase( this string source )
 		{

@@ -234,7 +234,7 @@ namespace Evlavia.WindowsApi
             {
                 _fileInfo = new Kernel32.WIN32_FIND_DATA();
 
-                _findHandle = Kernel32.FindFirstFile(_inFolder + @"\*", ref _fileInfo);
+                _findHandle = Kernel32.FindFirstFile(_inFolder + @"\*", out _fileInfo);
 
                 if (_findHandle == Kernel32.INVALID_HANDLE_VALUE)
                 {

@@ -2,19 +2,24 @@ using Evlavia.Extensions;
 using ICSharpCode.SharpZipLib.Zip;
 using System;
 using Evlavia.CopyEngine.FilingSystem.FTP;
-using Evlavia.CopyEngine.FilingSystem.Local;
-using Evlavia.CopyEngine.FilingSystem.Share;
 
 namespace Evlavia.CopyEngine.FilingSystem
 {
+  public enum EIOType
+  {
+    Disk,
+    FTP
+  }
+
   public class FilingSystemCommon
   {
     private IReportRecovering _reportRecoveringTo;
     private int _numberOfRetries;
+    private EIOType _ioType;
 
-    protected FilingSystemCommon(int numberOfRetries)
+    protected FilingSystemCommon(EIOType ioType)
     {
-      this._numberOfRetries = numberOfRetries;
+      this._ioType = ioType;
     }
 
     internal void CompensatingFor(String what, String pathName = null)

@@ -1,11 +1,8 @@
 using System.IO;
 using Evlavia.WindowsApi;
 using ICSharpCode.SharpZipLib.Zip;
-using Evlavia.WindowsApi.Win32;
 using Evlavia.Threading;
-using Evlavia.CopyEngine.FilingSystem.Local;
 using Evlavia.CopyEngine.FilingSystem.FTP;
-using Evlavia.CopyEngine.FilingSystem.Share;
 
 namespace Evlavia.CopyEngine.FilingSystem
 {

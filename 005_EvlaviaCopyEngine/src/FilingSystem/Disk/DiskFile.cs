@@ -70,17 +70,17 @@ namespace Evlavia.CopyEngine.FilingSystem.Disk {
 		public void Write(Stream content, long hintSize, DateTime hintLastModified) {
 			// FileMode.Create truncates any existing file before the copy.
 			var file = LongNames.CreateFileHandle(_filePath, FileMode.Create, EFileAccess.GENERIC_WRITE | EFileAccess.FILE_FLAG_SEQUENTIAL_SCAN, FileShare.None);
-			LongNames.SetWriteTime(file, hintLastModified);
 			using (var fs = new FileStream(file, FileAccess.Write)) {
 				PreallocateSpace(fs, hintSize);
 				fs.CopyFrom(content);
+				fs.Flush();
+				LongNames.SetWriteTime(file, hintLastModified);
 			}
 		}
 
 		public void Zip(Stream content, string name, long hintSize, DateTime hintLastModified, string password = null) {
 			var file = LongNames.CreateFileHandle(_filePath, FileMode.Create, EFileAccess.GENERIC_READ | EFileAccess.GENERIC_WRITE | EFileAccess.FILE_FLAG_SEQUENTIAL_SCAN, FileShare.None);
 			bool setCompressionHadNoEffect = file.SetCompression(false);
-			LongNames.SetWriteTime(file, hintLastModified);
 			using (var fs = new FileStream(file, FileAccess.Write)) {
 				PreallocateSpace(fs, hintSize);
 				using (ZipOutputStream zipper = new ZipOutputStream(fs)) {
@@ -100,6 +100,8 @@ namespace Evlavia.CopyEngine.FilingSystem.Disk {
 				// Trims the file to the bytes the zip actually wrote. The compressed output is
 				// usually shorter than the hintSize preallocated above.
 				fs.SetLength(fs.Position);
+				fs.Flush();
+				LongNames.SetWriteTime(file, hintLastModified);
 			}
 		}
 

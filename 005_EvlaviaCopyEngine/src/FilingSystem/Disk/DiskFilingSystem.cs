@@ -58,7 +58,7 @@ namespace Evlavia.CopyEngine.FilingSystem.Disk {
 
 		/// <summary>
 		/// If the hint says the target exists, it is deleted first. If the rename still fails, the
-		/// target is deleted and the rename is tried once more.
+		/// target is deleted and the rename is tried once more; a second failure throws.
 		/// </summary>
 		public void Rename(string inFolder, string oldFileName, string newFileName, bool hintDoesTargetExist) {
 			if (hintDoesTargetExist) {
@@ -67,7 +67,10 @@ namespace Evlavia.CopyEngine.FilingSystem.Disk {
 			var result = LongNames.Rename(TrueFileName(inFolder, oldFileName), TrueFileName(inFolder, newFileName));
 			if (!result) {
 				DoDeleteFile(TrueFileName(inFolder, newFileName));
-				LongNames.Rename(TrueFileName(inFolder, oldFileName), TrueFileName(inFolder, newFileName));
+				if (!LongNames.Rename(TrueFileName(inFolder, oldFileName), TrueFileName(inFolder, newFileName))) {
+					int lastError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+					throw new System.ComponentModel.Win32Exception(lastError, $"Error {lastError} renaming to '{TrueFileName(inFolder, newFileName)}'");
+				}
 			}
 		}
 		public void SetFileWriteTime(string inFolder, string fileName, DateTime writeTime) {
@@ -85,8 +88,8 @@ namespace Evlavia.CopyEngine.FilingSystem.Disk {
 				if (result == Win32Error.AccessDenied && _hintMayOverwriteReadonly) {
 					// If the file is read-only, we might be able to delete it anyway.
 					var attrs = Kernel32.GetFileAttributes(filePath);
-					if (attrs.HasFlag(FileAttributes.ReadOnly)) {
-						attrs ^= FileAttributes.ReadOnly;
+					if (attrs.HasFlag(System.IO.FileAttributes.ReadOnly)) {
+						attrs ^= System.IO.FileAttributes.ReadOnly;
 						if (!Kernel32.SetFileAttributes(filePath, attrs)) {
 							return result;
 						}

@@ -123,7 +123,8 @@ namespace Evlavia.CopyEngine.FilingSystem.Disk
             {
                 return true;
             }
-            string parent = Path.GetDirectoryName(directoryPath);
+            int cut = directoryPath.LastIndexOfAny(new[] { '\\', '/' });
+            string parent = cut > 4 ? directoryPath.Substring(0, cut) : null;
             if (parent == null)
             {
                 return false;

@@ -283,7 +283,7 @@ namespace Evlavia.CopyEngine.FilingSystem.FTP
     {
       if (this.CanSetModifiedTime)
       {
-        _ftpClient.SetModifiedTime(pathName, newLastModifiedTime, FtpDate.UTC);
+        _ftpClient.SetModifiedTime(pathName, newLastModifiedTime);
       }
     }
   }
