@@ -13,6 +13,7 @@ namespace DradaRio.Tests
     {
         public int ExitCode;
         public string Output;
+        public string Raw;
         public string Error;
 
         public static string NewFolder()
@@ -28,6 +29,24 @@ namespace DradaRio.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
             File.SetLastWriteTime(path, modified ?? new DateTime(2021, 3, 4, 5, 6, 7));
+            return path;
+        }
+
+        public static string Read(string folder, string relative)
+        {
+            return File.ReadAllText(Path.Combine(folder, relative));
+        }
+
+        public static bool Exists(string folder, string relative)
+        {
+            return File.Exists(Path.Combine(folder, relative));
+        }
+
+        public static string MakeFifo(string folder, string relative)
+        {
+            string path = Path.Combine(folder, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            Process.Start("mkfifo", "\"" + path + "\"").WaitForExit();
             return path;
         }
 
@@ -51,7 +70,7 @@ namespace DradaRio.Tests
                 var error = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                return new Run { ExitCode = process.ExitCode, Output = Render(output), Error = error.Result };
+                return new Run { ExitCode = process.ExitCode, Output = Render(output), Raw = output, Error = error.Result };
             }
         }
 
