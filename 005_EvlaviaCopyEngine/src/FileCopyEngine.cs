@@ -238,7 +238,9 @@ namespace Evlavia.CopyEngine
                     {
                         throw new InvalidDataException("Not a zip holding one file named as the zip");
                     }
-                    long size = unzip ? content.Length : source.Size;
+                    // A zip written to a stream that cannot seek holds no size ahead of its
+                    // data; then no size is hinted.
+                    long size = unzip ? Math.Max(content.Length, 0) : source.Size;
                     if (_settings.Target.DoZip)
                     {
                         string name = unzip ? source.Name.Substring(0, source.Name.Length - ZipExtension.Length) : source.Name;

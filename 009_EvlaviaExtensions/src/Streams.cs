@@ -50,7 +50,10 @@ namespace Evlavia.Extensions
 		public override bool CanRead => true;
 		public override bool CanSeek => false;
 		public override bool CanWrite => false;
-		public override long Length => _length >= 0 ? _length : throw new NotSupportedException();
+		/// <summary>
+		/// Negative when the length is unknown.
+		/// </summary>
+		public override long Length => _length;
 		public override long Position { get => _position; set => throw new NotSupportedException(); }
 		public override void Flush() { }
 		public override long Seek( long offset, SeekOrigin origin ) => throw new NotSupportedException();

@@ -88,7 +88,7 @@ namespace Evlavia.CopyEngine.FilingSystem.FTP {
 				try {
 					return client.EnumerateFiles(TrueFileName(inFolder));
 				} catch (FtpCommandException ex) {
-					if (FtpCodes.IsFileUnavailable(ex)) {
+					if (FtpCodes.IsFileUnavailable(ex) || !client.DoesDirectoryExist(TrueFileName(inFolder))) {
 						throw new Win32Exception((int)Evlavia.WindowsApi.Win32Error.PathNotFound);
 					}
 					throw;
