@@ -49,11 +49,11 @@ namespace Evlavia.Diagnostics.LogFile
 
             internal void IncrementUsageCount()
             {
-                // Aborting a pending close thread keeps a descriptor that is reused during its
+                // Interrupting a pending close thread keeps a descriptor that is reused during its
                 // grace period from being closed under its new user.
                 if (_closeThread != null)
                 {
-                    _closeThread.Abort();
+                    _closeThread.Interrupt();
                     _closeThread = null;
                 }
                 ++_usageCount;
@@ -73,7 +73,7 @@ namespace Evlavia.Diagnostics.LogFile
                         CloseThread(this);
                     else
                     {
-                        _closeThread = new Thread(() => CloseThread(this));
+                        _closeThread = new Thread(() => { try { CloseThread(this); } catch (ThreadInterruptedException) { } });
                         _closeThread.Priority = ThreadPriority.BelowNormal;
                         _closeThread.Start();
                     }

@@ -53,7 +53,7 @@ namespace Evlavia.Diagnostics.LogFile
             if (_path == null)
                 return _fileName;
             else
-                return _path + "\\" + DateTime.Now.ToString(_fileName);
+                return System.IO.Path.Combine(_path, DateTime.Now.ToString(_fileName));
         }
 
         public void NotifyError(Exception e, string message, List<string> context)

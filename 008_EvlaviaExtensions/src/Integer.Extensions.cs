@@ -114,7 +114,7 @@ namespace Evlavia.Extensions
             {
                 if (number < 0)
                 {
-                    return "minums " + ToWords(-number);
+                    return "minus " + ToWords(-number);
                 }
 
                 switch (number)
@@ -153,7 +153,7 @@ namespace Evlavia.Extensions
 
                 if      (number < 30) {words = "twenty";  rest = number - 20;}
                 else if (number < 40) {words = "thirty";  rest = number - 30;}
-                else if (number < 50) {words = "fourty";  rest = number - 40;}
+                else if (number < 50) {words = "forty";   rest = number - 40;}
                 else if (number < 60) {words = "fifty";   rest = number - 50;}
                 else if (number < 70) {words = "sixty";   rest = number - 60;}
                 else if (number < 80) {words = "seventy"; rest = number - 70;}
