@@ -4,7 +4,6 @@
  */
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 
 namespace Evlavia.WindowsApi
 {
@@ -34,7 +33,6 @@ namespace Evlavia.WindowsApi
             ReplaceExisting = 0x1,
         }
 
-        [StructLayout(LayoutKind.Sequential)]
         public struct FileTime
         {
             public uint dwLowDateTime;
@@ -53,7 +51,6 @@ namespace Evlavia.WindowsApi
             }
         }
 
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct WIN32_FIND_DATA
         {
             public FileAttributes dwFileAttributes;
@@ -62,12 +59,7 @@ namespace Evlavia.WindowsApi
             public FileTime ftLastWriteTime;
             public uint nFileSizeHigh;
             public uint nFileSizeLow;
-            public uint dwReserved0;
-            public uint dwReserved1;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
             public string cFileName;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 14)]
-            public string cAlternateFileName;
         }
 
         public static bool IsDotty(this WIN32_FIND_DATA data)
