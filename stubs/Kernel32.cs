@@ -125,10 +125,6 @@ namespace Evlavia.WindowsApi
                 File.Move(from, to, flags.HasFlag(MoveFileFlags.ReplaceExisting));
                 return true;
             }
-            catch (IOException) when (File.Exists(to))
-            {
-                return Fail((int)Win32Error.ERROR_ALREADY_EXISTS);
-            }
             catch (Exception e)
             {
                 return Fail(e);
