@@ -176,5 +176,23 @@ namespace DradaRio.Tests
             work.Shutdown();
             Assert.False(work.IsBusy());
         }
+    
+
+        [Fact]
+        public void FlushOnABoundedQueueAlwaysReturns()
+        {
+            var work = new CParallelWorkQueue(2, 3);
+            for (int round = 0; round < 200; round++)
+            {
+                int done = 0;
+                for (int i = 0; i < 4; i++)
+                    work.Add(() => { Thread.Sleep(1); Interlocked.Increment(ref done); });
+                var flush = new Thread(work.Flush) { IsBackground = true };
+                flush.Start();
+                Assert.True(flush.Join(5000), "Flush hung in round " + round);
+                Assert.Equal(4, done);
+            }
+            work.Shutdown();
+        }
     }
 }

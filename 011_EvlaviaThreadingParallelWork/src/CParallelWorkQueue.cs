@@ -112,9 +112,9 @@ namespace Evlavia.Threading.ParallelWork
             else
             {
                 int numRemoved = 0;
-                // Each Wait succeeds only when a permit is free, which a finishing job releases,
+                // Each Wait takes a permit that a finishing job releases, or gives up after 10 ms,
                 // so this loops until the queue is idle; the permits taken are then given back.
-                while(IsBusy()) { _semaphore.Wait(); ++numRemoved; }
+                while(IsBusy()) { if(_semaphore.Wait(10)) ++numRemoved; }
                 while(numRemoved-- > 0) _semaphore.Release();
             }
         }
