@@ -17,13 +17,17 @@ namespace DradaRio.Tests
             string f = Run.NewFolder();
             Run.Write(f, "src/a.txt", "alpha");
             Run.Write(f, "src/b.bin", "bravo bytes", New);
+            Run.Write(f, "src/data", "data");
+            Run.Write(f, "src/data.tmp", "named like a temporary copy");
             var run = Run.Program(f, "src out/deep/dst");
             Assert.Equal(0, run.ExitCode);
-            Assert.Equal("Folders 1/1  Files 2/2", run.Output.Trim());
+            Assert.Equal("Folders 1/1  Files 4/4", run.Output.Trim());
+            Assert.Equal("data", Run.Read(f, "out/deep/dst/data"));
+            Assert.Equal("named like a temporary copy", Run.Read(f, "out/deep/dst/data.tmp"));
             Assert.Equal("alpha", Run.Read(f, "out/deep/dst/a.txt"));
             Assert.Equal("bravo bytes", Run.Read(f, "out/deep/dst/b.bin"));
             Assert.Equal(New, File.GetLastWriteTime(Path.Combine(f, "out/deep/dst/b.bin")));
-            Assert.Equal(2, Directory.GetFiles(Path.Combine(f, "out/deep/dst")).Length);
+            Assert.Equal(4, Directory.GetFiles(Path.Combine(f, "out/deep/dst")).Length);
         }
 
         [Fact]
@@ -229,6 +233,21 @@ namespace DradaRio.Tests
         }
 
         [Fact]
+        public void AFolderThatCannotBeListedIsAnErrorAndContinueGoesOn()
+        {
+            string f = Run.NewFolder();
+            Run.Write(f, "src/a/Q.txt", "upper");
+            Run.Write(f, "src/a/q.txt", "lower");
+            Run.Write(f, "src/b/x.txt", "b");
+            Run.Write(f, "src/c/y.txt", "c");
+            var run = Run.Program(f, "src dst /sub /continue /o:f");
+            Assert.NotEqual(0, run.ExitCode);
+            Assert.Contains("Error: An item with the same key has already been added. Key: q.txt on " + Path.Combine(f, "src") + "\\a\n", run.Output);
+            Assert.Equal("b", Run.Read(f, "dst/b/x.txt"));
+            Assert.Equal("c", Run.Read(f, "dst/c/y.txt"));
+        }
+
+        [Fact]
         public void ZipRoundTripWithPassword()
         {
             string f = Run.NewFolder();
@@ -306,6 +325,7 @@ namespace DradaRio.Tests
             File.WriteAllText(fifo, "fed");
             process.StandardOutput.ReadToEnd();
             Assert.True(process.WaitForExit(20000));
+            Assert.NotEqual(0, process.ExitCode);
             Assert.False(Directory.Exists(Path.Combine(f, "dst/later")));
         }
     }

@@ -119,6 +119,16 @@ namespace DradaRio.Tests
         }
 
         [Fact]
+        public void AWrongPasswordIsReportedOnTheDestination()
+        {
+            string f = Run.NewFolder();
+            Run.Write(f, "src/a.txt", "alpha");
+            var run = _ftp.Program(f, "src ftp://127.0.0.1/up /o:f /destination /username:u /password:wrong");
+            Assert.NotEqual(0, run.ExitCode);
+            Assert.Contains("Error: Authentication failed. on /up\n", run.Output);
+        }
+
+        [Fact]
         public void RetriesAreShownThenTheError()
         {
             string f = Run.NewFolder();

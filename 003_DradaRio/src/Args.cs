@@ -87,7 +87,7 @@ namespace DradaRio
     public bool                  DoSubDirectories => ConsiderSubdirectories;
     public bool                  NewerFiles => Newer;
     public bool                  DoStopOnError => !Continue;
-    public string                TemporaryCopyPostfix => ".tmp";
+    public string                TemporaryCopyPostfix => ".DradaRio~";
     ICopyEngineDeviceSettings    ICopyEngineSettings.Source => Source;
     ICopyEngineDeviceSettings    ICopyEngineSettings.Target => Target;
 

@@ -89,7 +89,7 @@ Patterns (* is a wildcard, R: makes the rest a regular expression, a trailing \ 
             args.Output == Args.EOutput.None ? null : output,
             args.Output >= Args.EOutput.Files ? output : null,
             args.Output == Args.EOutput.Verbose ? output : null);
-          return engine.Run () > 0 ? 1 : 0;
+          return engine.Run () > 0  ||  args.Cancelled ? 1 : 0;
           }
         }
       catch (Exception e)

@@ -89,11 +89,16 @@ namespace Evlavia.CopyEngine
             Detail(EProgressType.ScanningFolder, _source.PathName(path));
             bool sourceCase = _source.IsCaseSensitive();
             bool targetCase = _target.IsCaseSensitive();
-            var targets = folder.TargetFiles().GetContents();
+            var sources = List(folder.SourceFiles(), _source, path);
+            var targets = sources == null ? null : List(folder.TargetFiles(), _target, path);
+            if (targets == null)
+            {
+                return;
+            }
             var expected = new HashSet<string>(targetCase ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase);
             var files = new List<IFileDescriptor>();
             var subFolders = new List<string>();
-            foreach (var entry in folder.SourceFiles().GetContents().Values)
+            foreach (var entry in sources.Values)
             {
                 string relative = FolderDescriptor.GetPathName(path, entry.Name);
                 if (entry.IsDirectory())
@@ -135,6 +140,22 @@ namespace Evlavia.CopyEngine
             foreach (var name in subFolders)
             {
                 DoFolder(new FolderDescriptor(folder, name), queue);
+            }
+        }
+
+        /// <summary>
+        /// Lists a folder on one side; a listing that fails is that folder's error, and null.
+        /// </summary>
+        private Dictionary<string, IFileDescriptor> List(FilesDescriptor files, IFilingSystem side, string path)
+        {
+            try
+            {
+                return files.GetContents();
+            }
+            catch (Exception e)
+            {
+                Error(e, side.PathName(path));
+                return null;
             }
         }
 
