@@ -91,6 +91,19 @@ namespace DradaRio.Tests
         }
 
         [Fact]
+        public void TimesAreTheSameInstantsUnderAnotherTimeZone()
+        {
+            string f = Run.NewFolder();
+            var instant = new DateTime(2019, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+            File.SetLastWriteTimeUtc(Run.Write(f, "src/t.txt", "tokyo"), instant);
+            Action<ProcessStartInfo> tokyo = info => info.Environment["TZ"] = "Asia/Tokyo";
+            Assert.Equal(0, Run.Program(f, $"src ftp://127.0.0.1/tz /destination {Login}", tokyo).ExitCode);
+            Assert.Equal(instant, File.GetLastWriteTimeUtc(Served("tz/t.txt")));
+            foreach (string arguments in new[] { $"src ftp://127.0.0.1/tz /destination {Login}", $"ftp://127.0.0.1/tz src /source {Login}" })
+                Assert.DoesNotContain("Copying", Run.Program(f, arguments + " /ifdifferent /o:f", tokyo).Output);
+        }
+
+        [Fact]
         public void EachDataConnectionModeCopies()
         {
             string f = Run.NewFolder();

@@ -283,7 +283,7 @@ namespace Evlavia.CopyEngine.FilingSystem.FTP
     {
       if (this.CanSetModifiedTime)
       {
-        _ftpClient.SetModifiedTime(pathName, newLastModifiedTime);
+        _ftpClient.SetModifiedTime(pathName, newLastModifiedTime.ToUniversalTime());
       }
     }
   }

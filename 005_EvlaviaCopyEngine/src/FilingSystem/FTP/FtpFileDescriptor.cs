@@ -24,6 +24,6 @@ namespace Evlavia.CopyEngine.FilingSystem.FTP {
 		public string Name { get { return _ftpListItem.Name; } }
 		public string Path { get { return null; } }
 		public long Size { get { return _ftpListItem.Size; } }
-		public DateTime LastModified { get { return _ftpListItem.Modified; } }
+		public DateTime LastModified { get { return _ftpListItem.Modified.ToLocalTime(); } }
 	}
 }
