@@ -17,7 +17,6 @@ namespace Evlavia.WindowsApi
 {
     public static partial class Kernel32
     {
-        const int ERROR_NO_MORE_FILES = 18;
         static readonly Dictionary<IntPtr, Queue<WIN32_FIND_DATA>> _searches = new Dictionary<IntPtr, Queue<WIN32_FIND_DATA>>();
         static long _nextSearch = 1;
 
@@ -67,12 +66,6 @@ namespace Evlavia.WindowsApi
                 Fail(e);
                 return new SafeFileHandle(INVALID_HANDLE_VALUE, false);
             }
-        }
-
-        public static bool CloseHandle(SafeFileHandle handle)
-        {
-            handle.Dispose();
-            return true;
         }
 
         public static System.IO.FileAttributes GetFileAttributes(string fileName)
@@ -242,7 +235,7 @@ namespace Evlavia.WindowsApi
             lock (_searches)
             {
                 if (!_searches.TryGetValue(findFile, out var entries) || entries.Count == 0)
-                    return Fail(ERROR_NO_MORE_FILES);
+                    return Fail((int)Win32Error.NoMoreFiles);
                 findFileData = entries.Dequeue();
                 return true;
             }

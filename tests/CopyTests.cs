@@ -210,7 +210,7 @@ namespace DradaRio.Tests
             Assert.NotEqual(0, refused.ExitCode);
             Assert.Equal("old", Run.Read(f, "dst/a.txt"));
             Assert.True(Run.Exists(f, "dst/extra.txt"));
-            Assert.False(Run.Exists(f, "dst/a.txt.tmp"));
+            Assert.False(Run.Exists(f, "dst/a.txt.DradaRio~"));
             Assert.Equal(0, Run.Program(f, "src dst /delete /readonly").ExitCode);
             Assert.Equal("new", Run.Read(f, "dst/a.txt"));
             Assert.False(Run.Exists(f, "dst/extra.txt"));

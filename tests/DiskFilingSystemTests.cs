@@ -32,12 +32,15 @@ namespace DradaRio.Tests
             using (var reader = new StreamReader(file.OpenReader()))
                 Assert.Equal("hello", reader.ReadToEnd());
             Assert.Equal(Modified, File.GetLastWriteTime(Path.Combine(root, "a/b/x.txt")));
+            using (IFile file = disk.Open(@"a\b", "shrunk.txt"))
+                file.Write(new MemoryStream(Encoding.UTF8.GetBytes("less")), 10, Modified);
+            Assert.Equal("less", File.ReadAllText(Path.Combine(root, "a/b/shrunk.txt")));
 
             var listed = disk.EnumerateFiles(@"a\b").OrderBy(d => d.Name).ToList();
-            Assert.Equal(new[] { "c", "x.txt", "y.txt" }, listed.Select(d => d.Name));
+            Assert.Equal(new[] { "c", "shrunk.txt", "x.txt", "y.txt" }, listed.Select(d => d.Name));
             Assert.True(listed[0].IsDirectory());
-            Assert.Equal(5, listed[1].Size);
-            Assert.Equal(Modified, listed[1].LastModified);
+            Assert.Equal(5, listed[2].Size);
+            Assert.Equal(Modified, listed[2].LastModified);
 
             disk.Rename(@"a\b", "x.txt", "y.txt", true);
             Assert.Equal("hello", File.ReadAllText(Path.Combine(root, "a/b/y.txt")));

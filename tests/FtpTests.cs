@@ -2,41 +2,35 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Evlavia.CopyEngine.FilingSystem.FTP;
+using FluentFTP;
 using Xunit;
 
 namespace DradaRio.Tests
 {
     /// <summary>
     /// Starts Debian's pyftpdlib on 127.0.0.1 (ports 21 and 990) with a self-signed certificate,
-    /// and ends it by its process id when the tests end.
+    /// and ends it by its process id when the tests end. TLS runs on this machine's default
+    /// OpenSSL settings.
     /// </summary>
     public class FtpServer : IDisposable
     {
         public readonly string Home = Run.NewFolder();
-        public readonly string OpenSslConf;
         readonly Process _server;
 
         public FtpServer()
         {
             string folder = Run.NewFolder();
             Process.Start("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost -keyout {folder}/key.pem -out {folder}/cert.pem").WaitForExit();
-            OpenSslConf = Path.Combine(folder, "openssl.cnf");
-            File.WriteAllText(OpenSslConf, "openssl_conf = default_conf\n[default_conf]\nssl_conf = ssl_sect\n[ssl_sect]\nsystem_default = system_default_sect\n[system_default_sect]\nMinProtocol = TLSv1\nCipherString = DEFAULT:@SECLEVEL=0\n");
             var info = new ProcessStartInfo("/usr/bin/python3", $"\"{Path.Combine(AppContext.BaseDirectory, "ftp_server.py")}\" {Home} u p {folder}/cert.pem {folder}/key.pem")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            info.Environment["OPENSSL_CONF"] = OpenSslConf;
             _server = Process.Start(info);
             _server.ErrorDataReceived += (sender, e) => { };
             _server.BeginErrorReadLine();
             Assert.Equal("ready", _server.StandardOutput.ReadLine());
-        }
-
-        public Run Program(string workingFolder, string arguments)
-        {
-            return Run.Program(workingFolder, arguments, info => info.Environment["OPENSSL_CONF"] = OpenSslConf);
         }
 
         public void Dispose()
@@ -70,7 +64,7 @@ namespace DradaRio.Tests
             Run.Write(f, "src/sub/b.txt", "bravo");
             Run.Write(f, "src/skip.tmp", "skip");
             Run.Write(_ftp.Home, "up/extra.txt", "redundant");
-            var run = _ftp.Program(f, $"src ftp://127.0.0.1/up /sub /delete -*.tmp /destination {Login}");
+            var run = Run.Program(f, $"src ftp://127.0.0.1/up /sub /delete -*.tmp /destination {Login}");
             Assert.Equal(0, run.ExitCode);
             Assert.Equal("alpha", File.ReadAllText(Served("up/a.txt")));
             Assert.Equal("bravo", File.ReadAllText(Served("up/sub/b.txt")));
@@ -84,7 +78,7 @@ namespace DradaRio.Tests
         {
             string f = Run.NewFolder();
             Run.Write(_ftp.Home, "down/sub/c.txt", "charlie");
-            var run = _ftp.Program(f, $"ftp://127.0.0.1/down dst /sub /source {Login}");
+            var run = Run.Program(f, $"ftp://127.0.0.1/down dst /sub /source {Login}");
             Assert.Equal(0, run.ExitCode);
             Assert.Equal("charlie", Run.Read(f, "dst/sub/c.txt"));
             Assert.Equal(Modified, File.GetLastWriteTime(Path.Combine(f, "dst/sub/c.txt")));
@@ -110,7 +104,7 @@ namespace DradaRio.Tests
             Run.Write(f, "src/m.txt", "mode");
             foreach (string mode in new[] { "passive", "active", "auto" })
             {
-                Assert.Equal(0, _ftp.Program(f, $"src ftp://127.0.0.1/{mode} /destination {Login} /{mode}").ExitCode);
+                Assert.Equal(0, Run.Program(f, $"src ftp://127.0.0.1/{mode} /destination {Login} /{mode}").ExitCode);
                 Assert.Equal("mode", File.ReadAllText(Served(mode + "/m.txt")));
             }
         }
@@ -122,13 +116,21 @@ namespace DradaRio.Tests
             Run.Write(f, "src/s.txt", "secure");
             foreach (string mode in new[] { "explicit", "implicit" })
             {
-                Assert.Equal(0, _ftp.Program(f, $"src ftp://127.0.0.1/{mode} /destination {Login} /{mode} /ignorecertificate").ExitCode);
+                Assert.Equal(0, Run.Program(f, $"src ftp://127.0.0.1/{mode} /destination {Login} /{mode} /ignorecertificate").ExitCode);
                 Assert.Equal("secure", File.ReadAllText(Served(mode + "/s.txt")));
             }
-            var refused = _ftp.Program(f, $"src ftp://127.0.0.1/refused /destination {Login} /explicit");
+            var refused = Run.Program(f, $"src ftp://127.0.0.1/refused /destination {Login} /explicit");
             Assert.NotEqual(0, refused.ExitCode);
             Assert.Contains("certificate", refused.Error);
             Assert.False(Directory.Exists(Served("refused")));
+        }
+
+        [Fact]
+        public void AListingCanBeEnumeratedTwice()
+        {
+            var listing = new EnumerateFiles(new[] { new FtpListItem { Name = "a.txt" } });
+            Assert.Single(listing);
+            Assert.Equal(new[] { "a.txt" }, listing.Select(file => file.Name));
         }
 
         [Fact]
@@ -136,7 +138,7 @@ namespace DradaRio.Tests
         {
             string f = Run.NewFolder();
             Run.Write(f, "src/a.txt", "alpha");
-            var run = _ftp.Program(f, "src ftp://127.0.0.1/up /o:f /destination /username:u /password:wrong");
+            var run = Run.Program(f, "src ftp://127.0.0.1/up /o:f /destination /username:u /password:wrong");
             Assert.NotEqual(0, run.ExitCode);
             Assert.Contains("Error: Authentication failed. on /up\n", run.Output);
         }
@@ -146,7 +148,7 @@ namespace DradaRio.Tests
         {
             string f = Run.NewFolder();
             Run.Write(_ftp.Home, "unreadable/locked.txt", "no");
-            var run = _ftp.Program(f, $"ftp://127.0.0.1/unreadable dst /o:f /source {Login} /retries:2");
+            var run = Run.Program(f, $"ftp://127.0.0.1/unreadable dst /o:f /source {Login} /retries:2");
             Assert.NotEqual(0, run.ExitCode);
             Assert.Equal(2, run.Output.Split('\n').Count(line => line.StartsWith("Recovering: ")));
             Assert.Contains("Error: Not enough privileges. on /unreadable\\locked.txt", run.Output);
@@ -157,9 +159,9 @@ namespace DradaRio.Tests
         {
             string f = Run.NewFolder();
             Run.Write(f, "src/z.txt", string.Concat(Enumerable.Repeat("zipped over ftp ", 500)));
-            Assert.Equal(0, _ftp.Program(f, $"src ftp://127.0.0.1/zips /destination {Login} /zip:pw").ExitCode);
+            Assert.Equal(0, Run.Program(f, $"src ftp://127.0.0.1/zips /destination {Login} /zip:pw").ExitCode);
             Assert.True(File.Exists(Served("zips/z.txt.zip")));
-            Assert.Equal(0, _ftp.Program(f, $"ftp://127.0.0.1/zips back /source {Login} /zip:pw").ExitCode);
+            Assert.Equal(0, Run.Program(f, $"ftp://127.0.0.1/zips back /source {Login} /zip:pw").ExitCode);
             Assert.Equal(Run.Read(f, "src/z.txt"), Run.Read(f, "back/z.txt"));
         }
     }

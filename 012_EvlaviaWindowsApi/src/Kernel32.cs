@@ -3,7 +3,9 @@
  * other part of this partial class.
  */
 using System;
+using System.ComponentModel;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace Evlavia.WindowsApi
 {
@@ -100,6 +102,17 @@ namespace Evlavia.WindowsApi
         public static DateTime Local(this FileTime fileTime)
         {
             return DateTime.FromFileTime(fileTime.Value);
+        }
+
+        /// <summary>
+        /// After FindNextFile fails: the normal end of a folder's entries returns, and any other
+        /// error throws with the folder named, as a failed FindFirstFile does.
+        /// </summary>
+        public static void ThrowUnlessNoMoreFiles(string inFolder)
+        {
+            int error = Marshal.GetLastWin32Error();
+            if (error != (int)Win32Error.NoMoreFiles)
+                throw new Win32Exception(error, new Win32Exception(error).Message + " on " + inFolder);
         }
     }
 }

@@ -21,7 +21,8 @@ namespace Evlavia.WindowsApi
         /// <summary>
         /// Example: \\server\share\a.txt becomes \\?\UNC\server\share\a.txt, because Substring(1)
         /// drops one of the two leading backslashes. C:\x\..\y.txt becomes \\?\C:\y.txt, and a
-        /// relative name is resolved against the process's current directory. A null fileName
+        /// relative name is resolved against the process's current directory and then converted
+        /// the same way, so one below a share's folder takes the UNC form. A null fileName
         /// throws NullReferenceException at the first StartsWith.
         /// </summary>
         public static string LongName(string fileName)
@@ -47,7 +48,7 @@ namespace Evlavia.WindowsApi
                 return @"\\?\" + NormalisePath(fileName);
             }
             // will get back the current directory
-            return @"\\?\" + Path.GetFullPath(fileName);
+            return LongName(Path.GetFullPath(fileName));
         }
 
         /// <summary>
@@ -197,6 +198,7 @@ namespace Evlavia.WindowsApi
                     _fileInfo = new Kernel32.WIN32_FIND_DATA();
                     if (!Kernel32.FindNextFile(_findHandle, out _fileInfo))
                     {
+                        Kernel32.ThrowUnlessNoMoreFiles(_inFolder);
                         Close();
                         return false;
                     }
@@ -210,6 +212,7 @@ namespace Evlavia.WindowsApi
                     // released.
                     if (!Kernel32.FindNextFile(_findHandle, out _fileInfo))
                     {
+                        Kernel32.ThrowUnlessNoMoreFiles(_inFolder);
                         Close();
                         return false;
                     }

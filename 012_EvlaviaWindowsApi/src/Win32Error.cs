@@ -11,6 +11,7 @@ namespace Evlavia.WindowsApi
         PathNotFound = 3,
         ERROR_PATH_NOT_FOUND = 3,
         AccessDenied = 5,
+        NoMoreFiles = 18,
         DirectoryNotEmpty = 145,
         ERROR_ALREADY_EXISTS = 183,
     }

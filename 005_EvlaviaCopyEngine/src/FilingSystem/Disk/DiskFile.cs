@@ -73,6 +73,8 @@ namespace Evlavia.CopyEngine.FilingSystem.Disk {
 			using (var fs = new FileStream(file, FileAccess.Write)) {
 				PreallocateSpace(fs, hintSize);
 				fs.CopyFrom(content);
+				// Trims the file to the bytes copied, in case the content was shorter than hintSize.
+				fs.SetLength(fs.Position);
 				fs.Flush();
 				LongNames.SetWriteTime(file, hintLastModified);
 			}

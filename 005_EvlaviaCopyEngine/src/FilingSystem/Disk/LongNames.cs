@@ -218,11 +218,11 @@ namespace Evlavia.CopyEngine.FilingSystem.Disk
         /// <summary>
         /// Opens its own handle with write-attributes access only, sharing reads. It then does the
         /// same read-modify-write of the three times as the handle overload, and closes the handle
-        /// at the end.
+        /// as it leaves, whether or not setting the time failed.
         /// </summary>
         internal static void SetWriteTime(string filePath, System.DateTime writeTime)
         {
-            SafeFileHandle wih = Kernel32.CreateFile(filePath, EFileAccess.WriteAttributes, FileShare.Read, IntPtr.Zero, FileMode.Open, (uint)EFileAttributes.Normal, IntPtr.Zero);
+            using SafeFileHandle wih = Kernel32.CreateFile(filePath, EFileAccess.WriteAttributes, FileShare.Read, IntPtr.Zero, FileMode.Open, (uint)EFileAttributes.Normal, IntPtr.Zero);
             FileTime creationTime, lastAccessTime, lastWriteTime;
             if (wih.IsInvalid)
             {
@@ -241,7 +241,6 @@ namespace Evlavia.CopyEngine.FilingSystem.Disk
 
                 throw exp;
             }
-            Kernel32.CloseHandle(wih);
         }
 
         /// <summary>
@@ -349,6 +348,7 @@ namespace Evlavia.CopyEngine.FilingSystem.Disk
                     _fileInfo = new Kernel32.WIN32_FIND_DATA();
                     if (!Kernel32.FindNextFile(_findHandle, out _fileInfo))
                     {
+                        Kernel32.ThrowUnlessNoMoreFiles(_dfs.TrueFileName(_inFolder));
                         Close();
                         return false;
                     }
@@ -357,6 +357,7 @@ namespace Evlavia.CopyEngine.FilingSystem.Disk
                 {
                     if (!Kernel32.FindNextFile(_findHandle, out _fileInfo))
                     {
+                        Kernel32.ThrowUnlessNoMoreFiles(_dfs.TrueFileName(_inFolder));
                         Close();
                         return false;
                     }

@@ -60,7 +60,7 @@ namespace Evlavia.CopyEngine.FilingSystem.FTP
       this._ftpClient.EncryptionMode = _ftpFilingSystem.EncryptionMode;
       if (this._ftpClient.EncryptionMode == FtpEncryptionMode.Implicit)
       {
-        this._ftpClient.SslProtocols = SslProtocols.Tls;
+        this._ftpClient.SslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13;
       }
       if (_ftpFilingSystem.DoIgnoreCertificate)
       {
@@ -323,14 +323,15 @@ namespace Evlavia.CopyEngine.FilingSystem.FTP
       }
     }
 
+    // Each loop gets its own enumerator, so one loop's Dispose leaves the listing whole for the next.
     public IEnumerator<IFileDescriptor> GetEnumerator()
     {
-      return this;
+      return new EnumerateFiles(_files);
     }
 
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
     {
-      return this;
+      return new EnumerateFiles(_files);
     }
 
     public IFileDescriptor Current { get => _fileDescriptor; }

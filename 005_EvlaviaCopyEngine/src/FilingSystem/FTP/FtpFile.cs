@@ -83,10 +83,12 @@ namespace Evlavia.CopyEngine.FilingSystem.FTP
 
     void IFile.Write(Stream content, long hintSize, DateTime hintLastModified)
     {
-      var strm = BorrowFtpClient().OpenWrite(PathName());
-      strm.SetLength(hintSize);
-      strm.CopyFrom(content);
-      strm.Close();
+      using (var strm = BorrowFtpClient().OpenWrite(PathName()))
+      {
+        strm.SetLength(hintSize);
+        strm.CopyFrom(content);
+        strm.Close();
+      }
       BorrowFtpClient().SetModifiedTime(PathName(), hintLastModified);
       ReleaseFtpClient();
     }
