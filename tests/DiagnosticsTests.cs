@@ -125,6 +125,42 @@ namespace DradaRio.Tests
             Assert.Equal("one\ntwo\nthree\nfour\nfive\n", File.ReadAllText(path));
             Thread.Sleep(1500);
             Assert.False(IsOpen(path));
+
+            var closedTwice = new CLogFile(path);
+            var stillOpen = new CLogFile(path);
+            closedTwice.LogLine("six");
+            closedTwice.Close();
+            closedTwice.Dispose();
+            stillOpen.LogLine("seven");
+            stillOpen.Close();
+            Assert.EndsWith("five\nsix\nseven\n", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void LogFilesOpenedAndClosedOnManyThreadsKeepTheirCount()
+        {
+            string path = Path.Combine(Run.NewFolder(), "busy.log");
+            int failures = 0;
+            var threads = Enumerable.Range(0, 4).Select(t => new Thread(() =>
+            {
+                for (int i = 0; i < 5000; i++)
+                {
+                    try
+                    {
+                        using (var log = new CLogFile(path))
+                            log.LogLine("x");
+                    }
+                    catch (Exception)
+                    {
+                        Interlocked.Increment(ref failures);
+                    }
+                }
+            })).ToList();
+            threads.ForEach(thread => thread.Start());
+            threads.ForEach(thread => thread.Join());
+            Assert.Equal(0, failures);
+            Assert.False(IsOpen(path));
+            Assert.Equal(20000, File.ReadAllLines(path).Length);
         }
     }
 }

@@ -2,10 +2,10 @@
  * Appends text to files through one open handle shared by every CLogFile that names the same path,
  * with names compared ignoring case. A static dictionary maps each file name to a
  * reference-counted descriptor. A CLogFile fetches or creates its descriptor on its first write
- * and adds itself to the count; Close or Dispose removes it. When the count reaches zero the
- * handle closes, either at once or after the lazy-close delay on a background thread, which leaves
- * it open if it was taken up again. Writes lock the descriptor, so calls on one file are
- * serialized.
+ * and adds itself to the count; Close or Dispose removes it once, and a later write fetches it
+ * again. When the count reaches zero the handle closes, either at once or after the lazy-close
+ * delay on a background thread, which leaves it open if it was taken up again. Writes lock the
+ * descriptor, so calls on one file are serialized.
  */
 using System;
 using System.Collections.Generic;
@@ -183,12 +183,18 @@ namespace Evlavia.Diagnostics.LogFile
 
         public void Close()
         {
-            // An instance that never wrote holds no descriptor, so closing it does nothing.
-            if (_logFile != null)
+            // An instance that never wrote, or is already closed, holds no descriptor, so closing it
+            // does nothing. The dictionary lock is the one the count is raised under, so raising
+            // and lowering it never interleave.
+            lock (_logFiles)
             {
-                lock (_logFile)
+                if (_logFile != null)
                 {
-                    _logFile.DecrementUsageCount();
+                    lock (_logFile)
+                    {
+                        _logFile.DecrementUsageCount();
+                    }
+                    _logFile = null;
                 }
             }
         }
