@@ -30,6 +30,7 @@ namespace DradaRio.Tests
             Assert.Equal("two thousand three hundred and forty five", 2345.ToWords());
             Assert.Equal("one million two hundred and thirty four thousand five hundred and sixty seven", 1234567.ToWords());
             Assert.Equal("minus fifty", (-50).ToWords());
+            Assert.Equal("minus two thousand one hundred and forty seven million four hundred and eighty three thousand six hundred and forty eight", int.MinValue.ToWords());
         }
 
         [Fact]
@@ -53,6 +54,7 @@ namespace DradaRio.Tests
             Assert.True("Hello".Contains("ELL", System.StringComparison.OrdinalIgnoreCase));
             Assert.Equal("ababab", "ab".Repeat(3));
             Assert.Equal("hEYo", "hello".ReplaceAt(1, 3, "EY"));
+            Assert.Equal("X", "abc".ReplaceAt(0, 10, "X"));
             Assert.Equal("aXef", "abcdef".ReplaceBetween(1, 3, "X"));
             Assert.Equal("ab...", "abcdefgh".TruncateAfter(5, "..."));
             Assert.Equal("a-b", "a1b".RegexReplace(@"\d", "-"));

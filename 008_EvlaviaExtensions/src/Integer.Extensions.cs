@@ -114,6 +114,10 @@ namespace Evlavia.Extensions
             {
                 if (number < 0)
                 {
+                    // int.MinValue has no positive int, so its millions and the rest are spelled
+                    // apart.
+                    if (number == int.MinValue)
+                        return "minus " + ToWords(-(number / 1000000)) + " million " + ToWords(-(number % 1000000));
                     return "minus " + ToWords(-number);
                 }
 

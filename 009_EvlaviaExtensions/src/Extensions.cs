@@ -601,9 +601,8 @@ namespace Evlavia.Extensions
 		{
 			// "hello" with atIndex 1, nChars 3 and "EY" gives "h" + "EY" + "o" = "hEYo". When the
 			// span runs past the end, the tail is dropped, so atIndex 3 with nChars 10 and "p"
-			// gives "help". The atIndex 0 branch does not clamp, so there nChars must not exceed
-			// the length.
-			if( atIndex == 0 )
+			// gives "help", and atIndex 0 with nChars past the end gives the replacement alone.
+			if( atIndex == 0 && nChars <= text.Length )
 			{
 				return replacement + text.Substring( atIndex + nChars );
 			}

@@ -47,10 +47,10 @@ namespace Evlavia.Extensions
 			while( i < text.Length && nInString < nChars )
 			{
 				var c = text[ i++ ];
-				if( Char.IsSurrogate( c ) )
+				if( Char.IsSurrogate( c ) && i < text.Length )
 				{
-					// Any surrogate also takes the next char, and both are written with a comma
-					// between them while counting as one of the nChars.
+					// Any surrogate but a last one also takes the next char, and both are written
+					// with a comma between them while counting as one of the nChars.
 					sb.Append( string.Format( "{0},{1}", c, text[ i++ ] ) );
 				}
 				else
