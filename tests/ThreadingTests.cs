@@ -42,6 +42,25 @@ namespace DradaRio.Tests
                 Assert.False(blocked.Ran);
                 Assert.True(blocked.Completed);
             }
+            using (var abandoned = new Mutex(false, name))
+            {
+                foreach (var behaviour in new[] { CThreadObject.MutexBehaviour.Wait, CThreadObject.MutexBehaviour.TryFail })
+                {
+                    var holder = new Thread(() => abandoned.WaitOne());
+                    holder.Start();
+                    holder.Join();
+                    var taker = new Worker(name, behaviour);
+                    taker.Start();
+                    taker.WaitUntilCompleted();
+                    Assert.True(taker.Ran, behaviour + " skipped an abandoned mutex");
+                    Assert.True(abandoned.WaitOne(0), behaviour + " left the mutex held");
+                    abandoned.ReleaseMutex();
+                }
+            }
+            new Thread(() => new GrabbedMutex(name)).Start();
+            Thread.Sleep(200);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             var failing = new Worker("failing", CThreadObject.MutexBehaviour.None, () => throw new InvalidOperationException("worker failed"));
             failing.Start();
             failing.WaitUntilCompleted();
@@ -175,6 +194,13 @@ namespace DradaRio.Tests
             Assert.Equal(5, done);
             work.Shutdown();
             Assert.False(work.IsBusy());
+
+            var (first, second) = (new CParallelWorkQueue(1), new CParallelWorkQueue(1));
+            var askers = new[] { (first, second), (second, first) }.Select(pair => new Thread(() => { for (int i = 0; i < 100000; i++) pair.Item1.AreBusy(pair.Item2); }) { IsBackground = true }).ToList();
+            askers.ForEach(asker => asker.Start());
+            Assert.All(askers, asker => Assert.True(asker.Join(20000), "AreBusy deadlocked"));
+            first.Shutdown();
+            second.Shutdown();
         }
     
 

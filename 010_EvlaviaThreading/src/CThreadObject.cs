@@ -151,13 +151,30 @@ namespace Evlavia.Threading
                         {
                             // The mutex is created without initial ownership. WaitOne waits at
                             // most 1000 ms, and when it returns false Execute is skipped and the
-                            // thread goes on to ThreadCompleted as usual.
+                            // thread goes on to ThreadCompleted as usual. A mutex abandoned by a
+                            // holder that ended is owned all the same. The one hold WaitOne takes
+                            // is released after Execute.
                             using (Mutex mutex = new Mutex(false, m_threadName))
                             {
-                                if (mutex.WaitOne(1000, false))
+                                bool owned;
+                                try
                                 {
-                                    using (new GrabbedMutex(mutex))
+                                    owned = mutex.WaitOne(1000, false);
+                                }
+                                catch (AbandonedMutexException)
+                                {
+                                    owned = true;
+                                }
+                                if (owned)
+                                {
+                                    try
+                                    {
                                         Execute();
+                                    }
+                                    finally
+                                    {
+                                        mutex.ReleaseMutex();
+                                    }
                                 }
                             }
                             break;

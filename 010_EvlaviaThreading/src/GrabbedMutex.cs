@@ -15,7 +15,7 @@ namespace Evlavia.Threading
         public GrabbedMutex(Mutex mutex)
         {
             _useMutex = mutex;
-            _useMutex.WaitOne();
+            Grab(_useMutex);
         }
 
         /// <summary>
@@ -26,13 +26,39 @@ namespace Evlavia.Threading
         {
             _ourMutex = new Mutex(false, mutexName);
             _useMutex = _ourMutex;
-            _useMutex.WaitOne();
+            Grab(_useMutex);
+        }
+
+        /// <summary>
+        /// A mutex whose last holder ended without releasing it is still owned once the wait
+        /// reports it abandoned, so that counts as grabbed and is released by Dispose.
+        /// </summary>
+        private static void Grab(Mutex mutex)
+        {
+            try
+            {
+                mutex.WaitOne();
+            }
+            catch (AbandonedMutexException)
+            {
+            }
         }
 
         #region IDisposable Members, Destructor
         ~GrabbedMutex()
         {
-            Dispose();
+            // The finalizer's thread never owns the mutex, so the release in Dispose fails here;
+            // the system gives the mutex up when the thread that grabbed it ends.
+            try
+            {
+                Dispose();
+            }
+            catch (ApplicationException)
+            {
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
 
         public void Dispose()

@@ -150,9 +150,17 @@ namespace Evlavia.Threading
                 DateTime nextWork;
                 lock (m_work)
                 {
-                    // An empty list ends the thread; the next Add restarts it through KickStart.
+                    // An empty list ends the thread; the next Add restarts it through KickStart,
+                    // which this thread no longer counts for once it has let go of m_thread.
                     if (m_work.Count == 0)
+                    {
+                        lock (m_lock)
+                        {
+                            if (m_thread == this)
+                                m_thread = null;
+                        }
                         return;
+                    }
 
                     MaintenanceTask work = m_work[0];
                     nextWork = work.NextScheduledFor;

@@ -72,9 +72,10 @@ namespace Evlavia.Threading.ParallelWork
             {
                 if(!_itemQ.IsEmpty) return true;
                 if(_numWorkersWorking > 0) return true;
-                // Holds this queue's lock while asking the other queue, which takes its own lock.
-                return ano.IsBusy();
             }
+            // The other queue is asked after this queue's lock is let go, so two callers asking
+            // in opposite orders cannot deadlock.
+            return ano.IsBusy();
         }
         public bool AreBusy(CParallelWorkQueue ano1, CParallelWorkQueue ano2)
         {
@@ -82,8 +83,8 @@ namespace Evlavia.Threading.ParallelWork
             {
                 if(!_itemQ.IsEmpty) return true;
                 if(_numWorkersWorking > 0) return true;
-                return ano1.AreBusy(ano2);
             }
+            return ano1.AreBusy(ano2);
         }
         public void Wait() // Blocks caller until all queued work is completed.
         {
