@@ -314,7 +314,7 @@ namespace DradaRio
               return;
               }
             }
-          else if (arg.StartsWith ("/t"))
+          else if (arg.StartsWith ("/t", StringComparison.OrdinalIgnoreCase))
             {
             if (!arg.Contains (":"))
               {

@@ -341,7 +341,7 @@ namespace Evlavia.Diagnostics
 						catch ( Exception ex )
 						{
 							BreakInDebugger( ex.Message );
-							LogError( e );
+							LogError( ex );
 						}
 						finally
 						{
