@@ -16,11 +16,11 @@ namespace Evlavia.CommandLine
       var items = new List<String>();
       var item = new StringBuilder();
       var quoted = false;
-      var process = false;
-      // process means an item is open; quoted means whitespace is kept as part of it.
+      var itemOpen = false;
+      // itemOpen means an item has begun; quoted means whitespace is kept as part of it.
       foreach (char c in argumentLine)
       {
-        if (process)
+        if (itemOpen)
         {
           if (c == '"')
           {
@@ -31,7 +31,7 @@ namespace Evlavia.CommandLine
               items.Add(item.ToString());
               item.Clear();
               quoted = false;
-              process = false;
+              itemOpen = false;
             }
             else
             {
@@ -42,7 +42,7 @@ namespace Evlavia.CommandLine
           {
             items.Add(item.ToString());
             item.Clear();
-            process = false;
+            itemOpen = false;
           }
           else
           {
@@ -56,11 +56,11 @@ namespace Evlavia.CommandLine
           if (c == '"')
           {
             quoted = true;
-            process = true;
+            itemOpen = true;
           }
           else
           {
-            process = true;
+            itemOpen = true;
             item.Append(c);
           }
         }

@@ -45,8 +45,8 @@ namespace Evlavia.CopyEngine
                             }
                             catch (Win32Exception e)
                             {
-                                var note = (Win32Error)e.NativeErrorCode;
-                                switch (note)
+                                var error = (Win32Error)e.NativeErrorCode;
+                                switch (error)
                                 {
                                     case Win32Error.ERROR_PATH_NOT_FOUND:
                                         _doesFolderExist = false;

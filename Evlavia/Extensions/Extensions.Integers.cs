@@ -59,26 +59,26 @@ namespace Evlavia.Extensions
             
             catch // Not a well-formed int, so fall back on VB6 semantics...
             {                
-                char letter1 = text[0];
+                char firstLetter = text[0];
 
-                if (letter1 == '-') // support negative numbers
+                if (firstLetter == '-') // support negative numbers
                     return -(text.Substring(1)).AsInt();
 
-                if (char.IsWhiteSpace(letter1))
+                if (char.IsWhiteSpace(firstLetter))
                 {
                     // Trimming and calling again lets padded text like " 12abc" reach the digit
                     // loop as "12abc".
                     return text.Trim().AsInt();
                 }
 
-                if (!(char.IsDigit(letter1)))
+                if (!(char.IsDigit(firstLetter)))
                 {
                     // Text that starts with any other character, including '+' as in "+5x", gives
                     // 0.
                     return 0;
                 }
 
-                int result = letter1 - '0';
+                int result = firstLetter - '0';
 
                 // Digits build up left to right until the first non-digit, so "12abc" goes 1, then
                 // 12, and stops at 'a'.
@@ -102,10 +102,10 @@ namespace Evlavia.Extensions
         
         #endregion
 
-        public static int OrIfLarger(this int number, int anoNumber)
+        public static int OrIfLarger(this int number, int otherNumber)
         {
             // On a tie the first argument is returned, and it equals the second anyway.
-            return number >= anoNumber ? number : anoNumber;
+            return number >= otherNumber ? number : otherNumber;
         }
 
         public static string ToWords(this int number)
@@ -173,44 +173,44 @@ namespace Evlavia.Extensions
 
             else if (number < 1000)
             {
-                int rest1 = (int)(number / 100);
-                int rest2 = number % 100; 
+                int hundreds = number / 100;
+                int rest = number % 100; 
 
-                words = ToWords(rest1) + " hundred";
+                words = ToWords(hundreds) + " hundred";
 
                 // 305 gives "three hundred and five" and 300 gives "three hundred".
-                if (rest2 > 0)
-                    words = words + " and " + ToWords(rest2);
+                if (rest > 0)
+                    words = words + " and " + ToWords(rest);
             }
 
             else if (number < 1000000)
             {
-                int rest1 = (int)(number / 1000);
+                int thousands = number / 1000;
                 // This is the hundreds digit of the last three digits. For 2345 it gives "two
                 // thousand three hundred and forty five", and for 2005 it gives "two thousand and
                 // five".
-                int rest2 = (int)((number / 100) % 10);
-                int rest3 = number % 100;
+                int hundreds = (number / 100) % 10;
+                int rest = number % 100;
 
-                words = ToWords(rest1) + " thousand";
+                words = ToWords(thousands) + " thousand";
 
-                if (rest2 > 0)
-                    words = words + " " + ToWords(rest2) + " hundred";
-                if (rest3 > 0)
-                    words = words + " and " + ToWords(rest3);
+                if (hundreds > 0)
+                    words = words + " " + ToWords(hundreds) + " hundred";
+                if (rest > 0)
+                    words = words + " and " + ToWords(rest);
             }
 
             else
             {
-                int rest1 = (int)(number / 1000000);
-                int rest2 = number % 1000000;
+                int millions = number / 1000000;
+                int rest = number % 1000000;
 
                 // The part above a million is spelled by the same method, so 1234567 gives "one
                 // million" followed by the words for 234567.
-                words = ToWords(rest1) + " million";
+                words = ToWords(millions) + " million";
 
-                if (rest2 > 0)
-                    words = words + " " + ToWords(rest2);
+                if (rest > 0)
+                    words = words + " " + ToWords(rest);
             }
 
             return words;

@@ -566,14 +566,14 @@ namespace Evlavia.Extensions
 		/// <summary>
 		/// Returns this character repeated a number of times
 		/// </summary>
-		/// <param name="chatToRepeat">Char to repeat</param>
+		/// <param name="charToRepeat">Char to repeat</param>
 		/// <param name="repeat">Number to repeat</param>
 		/// <returns></returns>
-		public static string Repeat( this Char chatToRepeat, int repeat )
+		public static string Repeat( this Char charToRepeat, int repeat )
 		{
 			// A negative count makes the string constructor throw ArgumentOutOfRangeException, and
 			// 0 gives an empty string.
-			return new string( chatToRepeat, repeat );
+			return new string( charToRepeat, repeat );
 		}
 
 		/// <summary>
@@ -667,8 +667,8 @@ namespace Evlavia.Extensions
 			uint hash = 0;
 			// Hashes every byte of the UTF-16 little-endian encoding one by one, so each char
 			// feeds two bytes into the mix; an empty string hashes to 0.
-			var utf32 = Encoding.Unicode.GetBytes( s );
-			foreach( var c in utf32 )
+			var bytes = Encoding.Unicode.GetBytes( s );
+			foreach( var c in bytes )
 			{
 				// uint arithmetic wraps here by default, so the shifts and additions keep only the
 				// low 32 bits.

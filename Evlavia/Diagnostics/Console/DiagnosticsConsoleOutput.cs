@@ -28,10 +28,10 @@ namespace Evlavia.Diagnostics.Console
 
         public static void Register()
         {
-            var dco = new DiagnosticsConsoleOutput();
-            BriansDiagnostics.RegisterErrorNotifier(dco);
-            BriansDiagnostics.RegisterWarningNotifier(dco);
-            BriansDiagnostics.RegisterInformationNotifier(dco);
+            var output = new DiagnosticsConsoleOutput();
+            BriansDiagnostics.RegisterErrorNotifier(output);
+            BriansDiagnostics.RegisterWarningNotifier(output);
+            BriansDiagnostics.RegisterInformationNotifier(output);
         }
     }
 }

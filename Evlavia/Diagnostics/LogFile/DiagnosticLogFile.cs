@@ -78,18 +78,18 @@ namespace Evlavia.Diagnostics.LogFile
             // The instance lock keeps the several Log calls of one message together and in order.
             lock (_lock)
             {
-                using (CLogFile consoleErrorFile = new CLogFile(GetLogFileName(), _secondsToKeepOpen))
+                using (CLogFile logFile = new CLogFile(GetLogFileName(), _secondsToKeepOpen))
                 {
                     // The timestamp uses the current culture's default date and time format.
-                    consoleErrorFile.Log(DateTime.Now.ToString());
-                    consoleErrorFile.Log(" ");
+                    logFile.Log(DateTime.Now.ToString());
+                    logFile.Log(" ");
 
                     if ( type != null )
                     {
-                        consoleErrorFile.Log(type);
-                        consoleErrorFile.Log(": ");
+                        logFile.Log(type);
+                        logFile.Log(": ");
                     }
-                    consoleErrorFile.LogLine(message);
+                    logFile.LogLine(message);
                 }
             }
         }

@@ -66,7 +66,7 @@ namespace Evlavia.Threading.ParallelWork
             }
             return false;
         }
-        public bool AreBusy(CParallelWorkQueue ano)
+        public bool AreBusy(CParallelWorkQueue other)
         {
             lock(_locker)
             {
@@ -75,16 +75,16 @@ namespace Evlavia.Threading.ParallelWork
             }
             // The other queue is asked after this queue's lock is let go, so two callers asking
             // in opposite orders cannot deadlock.
-            return ano.IsBusy();
+            return other.IsBusy();
         }
-        public bool AreBusy(CParallelWorkQueue ano1, CParallelWorkQueue ano2)
+        public bool AreBusy(CParallelWorkQueue first, CParallelWorkQueue second)
         {
             lock(_locker)
             {
                 if(!_itemQ.IsEmpty) return true;
                 if(_numWorkersWorking > 0) return true;
             }
-            return ano1.AreBusy(ano2);
+            return first.AreBusy(second);
         }
         public void Wait() // Blocks caller until all queued work is completed.
         {
