@@ -13,27 +13,17 @@ namespace DradaRio
     {
     public class ArgTarget : ICopyEngineDeviceSettings
       {
-      private int?                         _retries;
       public FtpFilingSystem.EMode         Mode             { get; set; } = FtpFilingSystem.EMode.Auto;
       public bool                          IgnoreCertificate{ get; set; } = false;
       public string                        Password         { get; set; }
       public string                        Username         { get; set; }
-      private EEncryptionMode?             _encryptionMode  = null;
       public string                        Root             { get; set; }
       public bool                          DoZip            { get; set; } = false;
       public string                        ZipPassword      { get; set; }
       public bool                          ShadowCopy       { get; set; } = false;
       public bool                          Contiguous       { get; set; } = false;
-      public EEncryptionMode?              EncryptionMode
-        {
-        get => _encryptionMode;
-        set => _encryptionMode = value;
-        }
-      public int?                          Retries
-        {
-        get => _retries;
-        set => _retries = value;
-        }
+      public EEncryptionMode?              EncryptionMode   { get; set; }
+      public int?                          Retries          { get; set; }
       }
 
     public enum  EOutput
@@ -260,7 +250,7 @@ namespace DradaRio
               }
             if (requestedRetries < 1  ||  requestedRetries> 9)
               {
-              Console.Error.WriteLine ("Number of retries must be between " + 1 + " and " + 9 + ".");
+              Console.Error.WriteLine ("Number of retries must be between 1 and 9.");
               HaveErrored = true;
               return;
               }
@@ -331,7 +321,7 @@ namespace DradaRio
               }
             if (threads < 1  ||  threads > 7)
               {
-              Console.Error.WriteLine ("Number of threads must be between " + 1 + " and " + 7 + ".");
+              Console.Error.WriteLine ("Number of threads must be between 1 and 7.");
               HaveErrored = true;
               return;
               }
@@ -383,26 +373,26 @@ namespace DradaRio
           else if ((arg.StartsWith ("-") || arg.StartsWith ("#") || arg.StartsWith ("+") || arg.StartsWith ("^"))   ||   arg.StartsWith ("!"))
             {
             char argType = arg [0];
-            string ignoreEntry = arg.Substring (1);
+            string pattern = arg.Substring (1);
             bool isFolder = false;
-            if (ignoreEntry.EndsWith ("\\"))
+            if (pattern.EndsWith ("\\"))
               {
-              ignoreEntry = ignoreEntry.Substring (0, ignoreEntry.Length-1);
+              pattern = pattern.Substring (0, pattern.Length-1);
               isFolder = true;
               }
-            bool isRegex = ignoreEntry.StartsWith ("R:", StringComparison.OrdinalIgnoreCase);
+            bool isRegex = pattern.StartsWith ("R:", StringComparison.OrdinalIgnoreCase);
 
             if (isRegex)
-              ignoreEntry = ignoreEntry.Substring (2);
+              pattern = pattern.Substring (2);
             else
               {
-              ignoreEntry = Regex.Escape (ignoreEntry);
-              ignoreEntry = ignoreEntry.Replace ("\\*", ".*");
-              ignoreEntry = "^" + ignoreEntry + "$";
+              pattern = Regex.Escape (pattern);
+              pattern = pattern.Replace ("\\*", ".*");
+              pattern = "^" + pattern + "$";
               }
             try
               {
-              Regex.IsMatch ("test", ignoreEntry);
+              Regex.IsMatch ("test", pattern);
               }
             catch (Exception)
               {
@@ -415,9 +405,9 @@ namespace DradaRio
               {
               switch (argType)
                 {
-                case '-': _ignoreSourceFolders.Add (ignoreEntry); break;
-                case '#': _ignoreSourceFolders.Add (ignoreEntry);
-                          _ignoreTargetFolders.Add (ignoreEntry); break;
+                case '-': _ignoreSourceFolders.Add (pattern); break;
+                case '#': _ignoreSourceFolders.Add (pattern);
+                          _ignoreTargetFolders.Add (pattern); break;
                 case '+':
                   Console.Error.WriteLine ("+ not supported for folders: '" + arg + "'");
                   HaveErrored = true;
@@ -426,20 +416,20 @@ namespace DradaRio
                   Console.Error.WriteLine ("^ not supported for folders: '" + arg + "'");
                   HaveErrored = true;
                   return;
-                case '!': _alwaysDeleteFolders.Add (ignoreEntry); break;
+                case '!': _alwaysDeleteFolders.Add (pattern); break;
                 }
               }
             else
               {
               switch (argType)
                 {
-                case '-': _ignoreSourceFiles.Add (ignoreEntry); break;
-                case '#': _ignoreSourceFiles.Add (ignoreEntry);
-                          _ignoreTargetFiles.Add (ignoreEntry); break;
-                case '+': _copySourceFiles.Add (ignoreEntry); break;
-                case '^': _moveFiles.Add (ignoreEntry);
-                          _ignoreTargetFiles.Add (ignoreEntry); break;
-                case '!': _alwaysDeleteFiles.Add (ignoreEntry); break;
+                case '-': _ignoreSourceFiles.Add (pattern); break;
+                case '#': _ignoreSourceFiles.Add (pattern);
+                          _ignoreTargetFiles.Add (pattern); break;
+                case '+': _copySourceFiles.Add (pattern); break;
+                case '^': _moveFiles.Add (pattern);
+                          _ignoreTargetFiles.Add (pattern); break;
+                case '!': _alwaysDeleteFiles.Add (pattern); break;
                 }
               }
 

@@ -150,7 +150,7 @@ namespace Evlavia.Threading
                     case MutexBehaviour.TryFail:
                         {
                             // The mutex is created without initial ownership. WaitOne waits at
-                            // most 1000 ms, and when it returns false Execute is skipped and the
+                            // most one second, and when it returns false Execute is skipped and the
                             // thread goes on to ThreadCompleted as usual. A mutex abandoned by a
                             // holder that ended is owned all the same. The one hold WaitOne takes
                             // is released after Execute.
@@ -159,7 +159,7 @@ namespace Evlavia.Threading
                                 bool owned;
                                 try
                                 {
-                                    owned = mutex.WaitOne(1000, false);
+                                    owned = mutex.WaitOne(TimingConstants.Seconds.One.InMilliseconds, false);
                                 }
                                 catch (AbandonedMutexException)
                                 {

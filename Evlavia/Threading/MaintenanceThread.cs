@@ -48,10 +48,6 @@ namespace Evlavia.Threading
                 {
                     DoWork();
                 }
-                catch (Exception)
-                {
-                    throw;
-                }
                 finally
                 {
                     // Set in finally so a failing task is still pushed back one period rather than

@@ -246,11 +246,9 @@ namespace Evlavia.WindowsApi
                     // _beenOpened stays false, the next MoveNext tries Open again.
                     if (error != 0)
                     {
-                        // The temporary exception only supplies the system message for this code.
-                        // The thrown one carries that text plus the folder, under the same error
-                        // code.
-                        Exception win32exception = new Win32Exception(error);
-                        throw new Win32Exception(error, win32exception.Message + " on " + _inFolder);
+                        // A first Win32Exception only supplies the system message for this code. The
+                        // thrown one carries that text plus the folder, under the same error code.
+                        throw new Win32Exception(error, new Win32Exception(error).Message + " on " + _inFolder);
                     }
                     return false;
                 }
@@ -291,7 +289,7 @@ namespace Evlavia.WindowsApi
 
                 // GetFileAttributes reports failure with all bits set, which equals -1 after the
                 // cast. Any other value, even 0, is returned as valid attributes.
-                if (attributes==(FileAttributes)(-1)) throw new Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());;
+                if (attributes==(FileAttributes)(-1)) throw new Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
                 return attributes;
             }
         }

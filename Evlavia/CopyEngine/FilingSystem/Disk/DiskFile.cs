@@ -10,7 +10,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Win32.SafeHandles;
 using System;
 using System.IO;
-using System.IO.Compression;
 using static Evlavia.WindowsApi.Kernel32;
 
 namespace Evlavia.CopyEngine.FilingSystem.Disk {
@@ -82,7 +81,7 @@ namespace Evlavia.CopyEngine.FilingSystem.Disk {
 
 		public void Zip(Stream content, string name, long hintSize, DateTime hintLastModified, string password = null) {
 			var file = LongNames.CreateFileHandle(_filePath, FileMode.Create, EFileAccess.GENERIC_READ | EFileAccess.GENERIC_WRITE | EFileAccess.FILE_FLAG_SEQUENTIAL_SCAN, FileShare.None);
-			bool setCompressionHadNoEffect = file.SetCompression(false);
+			file.SetCompression(false);
 			using (var fs = new FileStream(file, FileAccess.Write)) {
 				PreallocateSpace(fs, hintSize);
 				using (ZipOutputStream zipper = new ZipOutputStream(fs)) {

@@ -187,8 +187,6 @@ namespace Evlavia.CopyEngine.FilingSystem.Disk {
 					throw new UnauthorizedAccessException("Shadow copy requires run-as-administrator", ex);
 				}
 				throw;
-			} catch (Exception) {
-				throw;
 			}
 			// These calls follow the order the VSS backup API needs: initialize, gather writer
 			// metadata and status, set the context and backup state, start a set, add the volume,

@@ -206,12 +206,11 @@ namespace Evlavia.CopyEngine.FilingSystem.Disk
             {
                 int lastError = Marshal.GetLastWin32Error();
                 string hintMsg = null;
-                if (lastError == 5)
+                if (lastError == (int)Win32Error.AccessDenied)
                 {
                     hintMsg = "Check that handle was opened with FILE_WRITE_ATTRIBUTES";
                 }
-                Win32Exception exp = new Win32Exception(lastError, $"Error {lastError} setting modified time for file '{new Win32Exception(lastError).Message}' {hintMsg}");
-                throw exp;
+                throw new Win32Exception(lastError, $"Error {lastError} setting modified time for file '{new Win32Exception(lastError).Message}' {hintMsg}");
             }
         }
 
@@ -222,18 +221,18 @@ namespace Evlavia.CopyEngine.FilingSystem.Disk
         /// </summary>
         internal static void SetWriteTime(string filePath, System.DateTime writeTime)
         {
-            using SafeFileHandle wih = Kernel32.CreateFile(filePath, EFileAccess.WriteAttributes, FileShare.Read, IntPtr.Zero, FileMode.Open, (uint)EFileAttributes.Normal, IntPtr.Zero);
+            using SafeFileHandle handle = Kernel32.CreateFile(filePath, EFileAccess.WriteAttributes, FileShare.Read, IntPtr.Zero, FileMode.Open, (uint)EFileAttributes.Normal, IntPtr.Zero);
             FileTime creationTime, lastAccessTime, lastWriteTime;
-            if (wih.IsInvalid)
+            if (handle.IsInvalid)
             {
                 int lastError = Marshal.GetLastWin32Error();
                 Win32Exception exp =  new Win32Exception(lastError, $"Error {lastError} opening file handle for file path '{filePath}': {CheckAddDotEnd(new Win32Exception(lastError).Message)}");
                 exp.Data["filePath"] = filePath;
                 throw exp;
             }
-            Kernel32.GetFileTime(wih, out creationTime, out lastAccessTime, out lastWriteTime);
+            Kernel32.GetFileTime(handle, out creationTime, out lastAccessTime, out lastWriteTime);
             lastWriteTime.SetUtc(writeTime);
-            if (!Kernel32.SetFileTime(wih, ref creationTime, ref lastAccessTime, ref lastWriteTime))
+            if (!Kernel32.SetFileTime(handle, ref creationTime, ref lastAccessTime, ref lastWriteTime))
             {
                 int lastError = Marshal.GetLastWin32Error();
                 Win32Exception exp = new Win32Exception(lastError, $"Error {lastError} setting modified time for file path '{filePath}': {CheckAddDotEnd(new Win32Exception(lastError).Message)}");
@@ -385,15 +384,13 @@ namespace Evlavia.CopyEngine.FilingSystem.Disk
             private bool Open()
             {
                 _fileInfo = new Kernel32.WIN32_FIND_DATA();
-                string indir = _inFolder;
-                _findHandle = Kernel32.FindFirstFile(_dfs.TrueFileName(indir) + @"\*", out _fileInfo);
+                _findHandle = Kernel32.FindFirstFile(_dfs.TrueFileName(_inFolder) + @"\*", out _fileInfo);
                 if (_findHandle == Kernel32.INVALID_HANDLE_VALUE)
                 {
-                    int LastError = Marshal.GetLastWin32Error();
-                    if (LastError != 0)
+                    int lastError = Marshal.GetLastWin32Error();
+                    if (lastError != 0)
                     {
-                        Exception win = new Win32Exception(LastError);
-                        throw new Win32Exception(LastError, win.Message + " on " + _dfs.TrueFileName(indir));
+                        throw new Win32Exception(lastError, new Win32Exception(lastError).Message + " on " + _dfs.TrueFileName(_inFolder));
                     }
                     else
                         return false;

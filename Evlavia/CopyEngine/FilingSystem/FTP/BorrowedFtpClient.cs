@@ -97,10 +97,6 @@ namespace Evlavia.CopyEngine.FilingSystem.FTP
       {   // Note: some FTP servers interrupt connection when receiving wrong password
         throw;
       }
-      catch (Exception)
-      {
-        throw;
-      }
     }
 
     internal BorrowedFtpClient BorrowedFrom(ILender lender)
@@ -127,14 +123,7 @@ namespace Evlavia.CopyEngine.FilingSystem.FTP
 
     internal void DeleteFile(string pathName)
     {
-      try
-      {
-        _ftpClient.DeleteFile(pathName);
-      }
-      catch (Exception)
-      {
-        throw;
-      }
+      _ftpClient.DeleteFile(pathName);
     }
     internal void DeleteFolder(string pathName)
     {
@@ -203,31 +192,11 @@ namespace Evlavia.CopyEngine.FilingSystem.FTP
     {
       try
       {
-        var ff = new ActionStream(_ftpClient.OpenRead(pathName));
-        ff.OnClose.Add(() => {
+        var stream = new ActionStream(_ftpClient.OpenRead(pathName));
+        stream.OnClose.Add(() => {
           _ftpClient.GetReply();
         });
-        return ff;
-      }
-      catch (TimeoutException e)
-      {
-        if (maxRetries > 0)
-        {
-          _ftpFilingSystem.CompensatingFor(e.Message, pathName);
-          this.OpenResetFtpClient();
-          return this.TryOpenReadOf(pathName, maxRetries - 1);
-        }
-        throw;
-      }
-      catch (FtpException e)
-      {
-        if (maxRetries > 0)
-        {
-          _ftpFilingSystem.CompensatingFor(e.Message, pathName);
-          this.OpenResetFtpClient();
-          return this.TryOpenReadOf(pathName, maxRetries - 1);
-        }
-        throw;
+        return stream;
       }
       catch (Exception e)
       {
@@ -243,11 +212,11 @@ namespace Evlavia.CopyEngine.FilingSystem.FTP
 
     internal Stream OpenWrite(string pathName)
     {
-      var ff = new ActionStream(_ftpClient.OpenWrite(pathName, FtpDataType.Binary));
-      ff.OnClose.Add(() => {
+      var stream = new ActionStream(_ftpClient.OpenWrite(pathName, FtpDataType.Binary));
+      stream.OnClose.Add(() => {
         _ftpClient.GetReply();
       });
-      return ff;
+      return stream;
     }
 
     internal void Rename(string oldName, string newName, bool hintDoesTargetExist = false)
@@ -273,7 +242,7 @@ namespace Evlavia.CopyEngine.FilingSystem.FTP
           _ftpClient.Rename(oldName, newName);
           return;
         }
-        throw e;
+        throw;
       }
     }
 

@@ -2,12 +2,10 @@ using Evlavia.Extensions;
 
 using FluentFTP;
 
-using ICSharpCode.SharpZipLib.Tar;
 using ICSharpCode.SharpZipLib.Zip;
 
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 
 namespace Evlavia.CopyEngine.FilingSystem.FTP
 {
@@ -54,8 +52,8 @@ namespace Evlavia.CopyEngine.FilingSystem.FTP
 
     public Stream OpenZip(string password)
     {
-      var s = OpenReader();
-      this._readZip = new ZipInputStream(s);
+      var inStream = OpenReader();
+      this._readZip = new ZipInputStream(inStream);
       this._readZip.Password = password;
 
       var entry = _readZip.GetNextEntry();

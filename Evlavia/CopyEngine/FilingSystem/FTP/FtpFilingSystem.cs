@@ -6,6 +6,7 @@
  * DoIgnoreCertificate from here. Dispose drains the idle queue.
  */
 using Evlavia.Extensions;
+using Evlavia.WindowsApi;
 using FluentFTP;
 using System;
 using System.Collections.Generic;
@@ -50,26 +51,26 @@ namespace Evlavia.CopyEngine.FilingSystem.FTP {
 		}
 
 		/// <summary>
-		/// Returns 0 whenever the client call returns without throwing; the delete and create
+		/// Returns Success whenever the client call returns without throwing; the delete and create
 		/// methods below follow the same pattern.
 		/// </summary>
-		Evlavia.WindowsApi.Win32Error IFilingSystem.DeleteFile(string inFolder, string fileName) {
+		Win32Error IFilingSystem.DeleteFile(string inFolder, string fileName) {
 			using (var client = BorrowClient()) {
 				client.DeleteFile(TrueFileName(inFolder, fileName));
 			}
-			return 0;
+			return Win32Error.Success;
 		}
-		Evlavia.WindowsApi.Win32Error IFilingSystem.DeleteFolder(string folder) {
+		Win32Error IFilingSystem.DeleteFolder(string folder) {
 			using (var client = BorrowClient()) {
 				client.DeleteFolder(TrueFileName(folder));
 			}
-			return 0;
+			return Win32Error.Success;
 		}
-		Evlavia.WindowsApi.Win32Error IFilingSystem.DeleteFolder(string folder, string folderName) {
+		Win32Error IFilingSystem.DeleteFolder(string folder, string folderName) {
 			using (var client = BorrowClient()) {
 				client.DeleteFolder(TrueFileName(folder, folderName));
 			}
-			return 0;
+			return Win32Error.Success;
 		}
 
 		bool IFilingSystem.DoesDirectoryExist(string folder) {
@@ -89,7 +90,7 @@ namespace Evlavia.CopyEngine.FilingSystem.FTP {
 					return client.EnumerateFiles(TrueFileName(inFolder));
 				} catch (FtpCommandException ex) {
 					if (FtpCodes.IsFileUnavailable(ex) || !client.DoesDirectoryExist(TrueFileName(inFolder))) {
-						throw new Win32Exception((int)Evlavia.WindowsApi.Win32Error.PathNotFound);
+						throw new Win32Exception((int)Win32Error.PathNotFound);
 					}
 					throw;
 				}
@@ -231,8 +232,7 @@ namespace Evlavia.CopyEngine.FilingSystem.FTP {
 					return _clients.Dequeue().BorrowedFrom(this);
 				}
 			}
-			var result = new BorrowedFtpClient(this, _server, _username, _password, this);
-			return result;
+			return new BorrowedFtpClient(this, _server, _username, _password, this);
 		}
 		void BorrowedFtpClient.ILender.Return(BorrowedFtpClient ftpClient) {
 			lock (_clients) {
