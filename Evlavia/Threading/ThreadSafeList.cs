@@ -24,7 +24,7 @@ namespace Evlavia.Threading
         private int GetCount()
         {
             lock (_list)
-                return _list.Count();
+                return _list.Count;
         }
 
         public void Add(T item)
